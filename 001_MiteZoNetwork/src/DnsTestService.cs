@@ -6,13 +6,15 @@ namespace MiteZo.Network;
 
 public sealed class DnsTestService
 {
-    public static IReadOnlyList<(string Display, string Server)> DefaultServers =>
+    public static IReadOnlyList<(string Display, string Server)> DefaultServers { get; set; } =
     [
         ("Google", "8.8.8.8"),
         ("Cloudflare", "1.1.1.1"),
         ("KT", "168.126.63.1"),
         ("SK", "210.220.163.82"),
     ];
+
+    public static string DefaultHostname { get; set; } = "www.google.com";
 
     /// <summary>
     /// serverHint is only copied into the result; the lookup itself goes through the system

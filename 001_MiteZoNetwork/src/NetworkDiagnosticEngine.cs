@@ -30,7 +30,7 @@ public sealed class NetworkDiagnosticEngine
             // ResolveAsync turns cancellation into a failed result, so this check is what stops
             // the loop between lookups.
             ct.ThrowIfCancellationRequested();
-            summary.Dns.Add(await _dns.ResolveAsync(display, server, ct: ct));
+            summary.Dns.Add(await _dns.ResolveAsync(display, server, DnsTestService.DefaultHostname, ct));
         }
 
         status?.Report("Measuring download speed...");

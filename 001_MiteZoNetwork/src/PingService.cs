@@ -5,7 +5,7 @@ namespace MiteZo.Network;
 
 public sealed class PingService
 {
-    public static IReadOnlyList<string> DefaultTargets =>
+    public static IReadOnlyList<string> DefaultTargets { get; set; } =
     [
         "8.8.8.8", "1.1.1.1", "kakao.com", "naver.com",
     ];

@@ -9,7 +9,7 @@ namespace MiteZo.Network;
 /// </summary>
 public sealed class SpeedTestService
 {
-    public static IReadOnlyList<(string Label, string Url, long ExpectedBytes)> DefaultEndpoints =>
+    public static IReadOnlyList<(string Label, string Url, long ExpectedBytes)> DefaultEndpoints { get; set; } =
     [
         ("Cloudflare 10MB", "https://speed.cloudflare.com/__down?bytes=10000000", 10_000_000),
         ("Cloudflare 25MB", "https://speed.cloudflare.com/__down?bytes=25000000", 25_000_000),

@@ -111,7 +111,7 @@ public static class WifiService
         }
 
         return new WifiInfo(
-            Adapter: dict.GetValueOrDefault("Name", ""),
+            AdapterName: dict.GetValueOrDefault("Name", ""),
             Ssid: ssid,
             Bssid: dict.GetValueOrDefault("BSSID", ""),
             RadioType: radioType,

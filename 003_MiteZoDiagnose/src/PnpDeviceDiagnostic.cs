@@ -71,7 +71,7 @@ public sealed class PnpDeviceDiagnostic : IDiagnostic
                     total > descriptions.Count
                       ? string.Format(Strings.T("diag.pnp.warn.desc"), string.Join("\n", descriptions), total - descriptions.Count)
                       : string.Join("\n", descriptions),
-                    recommendation: Strings.T("diag.pnp.warn.rec")));
+                    Recommendation: Strings.T("diag.pnp.warn.rec")));
             }
         }
         catch (OperationCanceledException) { throw; }

@@ -52,7 +52,7 @@ public sealed class PowerEventDiagnostic : IDiagnostic
                 Category, DiagnosticSeverity.Unknown,
                 Strings.T("diag.power.denied.title"),
                 Strings.T("diag.power.denied.desc"),
-                recommendation: Strings.T("diag.power.denied.rec")));
+                Recommendation: Strings.T("diag.power.denied.rec")));
         }
 
         if (unexp41.Count > 0)
@@ -66,8 +66,8 @@ public sealed class PowerEventDiagnostic : IDiagnostic
                     Category, DiagnosticSeverity.Error,
                     string.Format(Strings.T("diag.power.reboot_after_sleep.title"), afterResume, unexp41.Count),
                     string.Format(Strings.T("diag.power.reboot_after_sleep.desc"), afterResume, unexp41.Count, ResumeWindowHours, lastEvt, LookbackDays),
-                    recommendation: Strings.T("diag.power.reboot_after_sleep.rec"),
-                    affiliateAnchor: "ram-replace"));
+                    Recommendation: Strings.T("diag.power.reboot_after_sleep.rec"),
+                    AffiliateAnchor: "ram-replace"));
             }
             else
             {
@@ -76,7 +76,7 @@ public sealed class PowerEventDiagnostic : IDiagnostic
                     unexp41.Count >= 3 ? DiagnosticSeverity.Error : DiagnosticSeverity.Warning,
                     string.Format(Strings.T("diag.power.unexpected_reboot.title"), unexp41.Count),
                     string.Format(Strings.T("diag.power.unexpected_reboot.desc"), lastEvt, unexp41.Count, LookbackDays),
-                    recommendation: Strings.T("diag.power.unexpected_reboot.rec")));
+                    Recommendation: Strings.T("diag.power.unexpected_reboot.rec")));
             }
         }
         else if (!denied)
@@ -94,7 +94,7 @@ public sealed class PowerEventDiagnostic : IDiagnostic
                 hardRebootables.Count >= 3 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Unknown,
                 string.Format(Strings.T("diag.power.dirty_shutdown.title"), hardRebootables.Count),
                 string.Format(Strings.T("diag.power.dirty_shutdown.desc"), hardRebootables.Max()),
-                recommendation: Strings.T("diag.power.dirty_shutdown.rec")));
+                Recommendation: Strings.T("diag.power.dirty_shutdown.rec")));
         }
 
         if (whea.Count > 0)
@@ -104,8 +104,8 @@ public sealed class PowerEventDiagnostic : IDiagnostic
                 whea.Count >= 5 ? DiagnosticSeverity.Error : DiagnosticSeverity.Warning,
                 string.Format(Strings.T("diag.power.whea.title"), whea.Count),
                 string.Format(Strings.T("diag.power.whea.desc"), whea.Max()),
-                recommendation: Strings.T("diag.power.whea.rec"),
-                affiliateAnchor: "ram-replace"));
+                Recommendation: Strings.T("diag.power.whea.rec"),
+                AffiliateAnchor: "ram-replace"));
         }
         else if (!denied)
         {

@@ -15,7 +15,7 @@ public sealed class PrescriptionEngine
 
     public PrescriptionEngine(AffiliateLinkProvider? affiliates = null)
     {
-        _affiliates = affiliates ?? new AffiliateLinkProvider(configPath: null);
+        _affiliates = affiliates ?? new AffiliateLinkProvider();
     }
 
     public PrescriptionBundle Generate(DiagnosticReport report, SystemSnapshot? snapshot = null)
@@ -48,7 +48,7 @@ public sealed class PrescriptionEngine
     {
         PrescriptionUrgency urgency = f.Severity switch
         {
-            DiagnosticSeverity.Error => PrescriptionUrgency.Strong,
+            DiagnosticSeverity.Critical or DiagnosticSeverity.Error => PrescriptionUrgency.Strong,
             DiagnosticSeverity.Warning => PrescriptionUrgency.Recommended,
             DiagnosticSeverity.Unknown => PrescriptionUrgency.Optional,
             _ => PrescriptionUrgency.Optional,

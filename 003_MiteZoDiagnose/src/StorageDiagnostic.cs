@@ -30,14 +30,14 @@ public sealed class StorageDiagnostic : IDiagnostic
 
             // A predicted or failed disk gets one Critical finding and skips every later check for
             // that disk, so its caution, end-of-life and free-space findings never appear.
-            if (smart?.PredictFailure == true || smart?.Status == DiskHealthStatus.Failed)
+            if (smart?.PredictFailure == true || smart?.Status == DiskHealthStatus.Bad)
             {
                 findings.Add(new DiagnosticFinding(
                     DiagnosticCategory.Storage, DiagnosticSeverity.Critical,
                     string.Format(Strings.T("diag.storage.fail.title"), s.Model),
                     Strings.T("diag.storage.fail.desc"),
                     Strings.T("diag.storage.fail.rec"),
-                    RepairActionId: "ssd-replace"));
+                    AffiliateAnchor: "ssd-replace"));
                 continue;
             }
 
@@ -54,7 +54,7 @@ public sealed class StorageDiagnostic : IDiagnostic
                     string.Format(Strings.T("diag.storage.caution.title"), s.Model),
                     reason,
                     Strings.T("diag.storage.caution.rec"),
-                    RepairActionId: "ssd-replace"));
+                    AffiliateAnchor: "ssd-replace"));
             }
 
             // Explicit End-of-Life check even if status hasn't escalated
@@ -67,7 +67,7 @@ public sealed class StorageDiagnostic : IDiagnostic
                     string.Format(Strings.T("diag.storage.eol.title"), s.Model),
                     string.Format(Strings.T("diag.storage.eol.desc"), smart.HealthPercent),
                     Strings.T("diag.storage.eol.rec"),
-                    RepairActionId: "ssd-replace"));
+                    AffiliateAnchor: "ssd-replace"));
             }
 
             // SCSI counts as solid-state here, so a disk reported as SCSI also triggers the TRIM
@@ -91,7 +91,7 @@ public sealed class StorageDiagnostic : IDiagnostic
                         string.Format(Strings.T("diag.storage.space.crit.title"), d.DriveLetter, pctFree),
                         string.Format(Strings.T("diag.storage.space.crit.desc"), ByteFormat.Human(d.FreeBytes)),
                         Strings.T("diag.storage.space.crit.rec"),
-                        RepairActionId: "ssd-upgrade"));
+                        AffiliateAnchor: "ssd-upgrade"));
                 }
                 else if (pctFree < 15)
                 {
@@ -115,14 +115,14 @@ public sealed class StorageDiagnostic : IDiagnostic
                     string.Format(Strings.T("diag.storage.thermal.crit.title"), s.HardwareName, t),
                     Strings.T("diag.storage.thermal.crit.desc"),
                     Strings.T("diag.storage.thermal.crit.rec"),
-                    RepairActionId: "nvme-heatsink"));
+                    AffiliateAnchor: "nvme-heatsink"));
             else if (t >= 70)
                 findings.Add(new DiagnosticFinding(
                     DiagnosticCategory.Storage, DiagnosticSeverity.Warning,
                     string.Format(Strings.T("diag.storage.thermal.warn.title"), s.HardwareName, t),
                     Strings.T("diag.storage.thermal.warn.desc"),
                     Strings.T("diag.storage.thermal.warn.rec"),
-                    RepairActionId: "nvme-heatsink"));
+                    AffiliateAnchor: "nvme-heatsink"));
         }
 
         if (hasSsd)

@@ -229,18 +229,18 @@ public sealed class SmartReader : IDisposable
         float? life, float? realloc, float? pending, float? uncorr, float? temp)
     {
         // Sector errors are checked before wear, so a drive with 90% life and one reallocated
-        // sector is Critical. A null count never raises the status.
+        // sector is Bad. A null count never raises the status.
         if ((realloc is > 0) || (uncorr is > 0))
-            return Core.Models.DiskHealthStatus.Critical;
+            return Core.Models.DiskHealthStatus.Bad;
         if (pending is > 0)
-            return Core.Models.DiskHealthStatus.Warning;
+            return Core.Models.DiskHealthStatus.Caution;
         if (life is < 10)
-            return Core.Models.DiskHealthStatus.Critical;
+            return Core.Models.DiskHealthStatus.Bad;
         if (life is < 30)
-            return Core.Models.DiskHealthStatus.Warning;
-        // Temperature is checked last, so life 25 at 70 °C reports Warning because of life.
+            return Core.Models.DiskHealthStatus.Caution;
+        // Temperature is checked last, so life 25 at 70 °C reports Caution because of life.
         if (temp is >= 65)
-            return Core.Models.DiskHealthStatus.Warning;
+            return Core.Models.DiskHealthStatus.Caution;
         // Good needs at least a life or temperature reading. Sector counts alone give Unknown.
         if (life.HasValue || temp.HasValue)
             return Core.Models.DiskHealthStatus.Good;

@@ -8,4 +8,4 @@ public sealed record DnsResult(
     bool Success,
     double ElapsedMs,
     string[] Addresses,
-    string Error);
+    string? Error = null);

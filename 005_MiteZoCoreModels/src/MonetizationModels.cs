@@ -12,15 +12,15 @@ public sealed record AffiliateProduct(
     decimal? PriceFromKrw = null);
 
 /// <summary>
-/// Affiliate and AffiliateAnchor are independent optional values; nothing in this record forces the
-/// anchor to equal Affiliate.Anchor.
+/// RecommendedProduct and AffiliateAnchor are independent optional values; nothing in this record forces the
+/// anchor to equal RecommendedProduct.Anchor.
 /// </summary>
 public sealed record Prescription(
     string Title,
     string Body,
     PrescriptionUrgency Urgency,
     DiagnosticSeverity SourceSeverity,
-    DiagnosticCategory Category,
-    AffiliateProduct? Affiliate = null,
+    DiagnosticCategory SystemCategory,
+    AffiliateProduct? RecommendedProduct = null,
     /// <summary>Smart Banner 치환에 쓰는 스냅샷 앵커 (상품 카탈로그 대조 성공 시).</summary>
     string? AffiliateAnchor = null);

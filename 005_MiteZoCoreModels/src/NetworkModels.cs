@@ -9,7 +9,7 @@ public sealed record SpeedTestResult(
     double DownloadMbps,
     long DownloadedBytes,
     TimeSpan DownloadDuration,
-    string? Error);
+    string? Error = null);
 
 public sealed class NetworkSummary
 {

@@ -8,6 +8,11 @@ public enum HardwareKind
     Manual,
     Remote,
     Unknown,
+    Cpu,
+    GpuNvidia,
+    GpuAmd,
+    GpuIntel,
+    Storage,
 }
 
 public enum SensorKind

@@ -48,12 +48,12 @@ public sealed class CpuPrimeBenchmark : IBenchmark
 
             return new BenchmarkResult(
                 Kind: Kind,
-                Environment: Environment.MachineName,
+                SubjectName: Environment.MachineName,
                 Score: opsPerSec,
-                ScoreUnit: "ops/sec",
+                Unit: "ops/sec",
                 Duration: sw.Elapsed,
                 StartedAtUtc: started,
-                Details: $"primes<={_upperBound}: {primes}");
+                Notes: $"primes<={_upperBound}: {primes}");
         }, ct);
     }
 

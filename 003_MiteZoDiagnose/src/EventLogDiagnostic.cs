@@ -1,0 +1,15 @@
+using System.Runtime.Versioning;
+using MiteZo.Core.Abstractions;
+using MiteZo.Core.Models;
+
+namespace MiteZo.Diagnose;
+
+[SupportedOSPlatform("windows")]
+public sealed class EventLogDiagnostic : IDiagnostic
+{
+    public DiagnosticCategory Category => DiagnosticCategory.EventLog;
+    public string DisplayName => throw new NotImplementedException();
+
+    public Task<IReadOnlyList<DiagnosticFinding>> RunAsync(SystemSnapshot snapshot, IReadOnlyList<SensorReading> sensors, CancellationToken ct = default)
+        => throw new NotImplementedException();
+}
