@@ -21,9 +21,9 @@ public sealed class VerdictBrushConverter : IValueConverter
         return verdict switch
         {
             CompatibilityVerdict.Excellent => System.Windows.Application.Current.Resources["Ok"]!,
-            CompatibilityVerdict.Good      => System.Windows.Application.Current.Resources["Accent"]!,
-            CompatibilityVerdict.Marginal  => System.Windows.Application.Current.Resources["Warn"]!,
-            CompatibilityVerdict.Bad       => System.Windows.Application.Current.Resources["Crit"]!,
+            CompatibilityVerdict.Recommended => System.Windows.Application.Current.Resources["Accent"]!,
+            CompatibilityVerdict.Minimum   => System.Windows.Application.Current.Resources["Warn"]!,
+            CompatibilityVerdict.Below     => System.Windows.Application.Current.Resources["Crit"]!,
             _                              => System.Windows.Application.Current.Resources["FgMuted"]!
         };
     }
@@ -45,9 +45,9 @@ public sealed class VerdictLabelConverter : IValueConverter
         return verdict switch
         {
             CompatibilityVerdict.Excellent => "★★★",
-            CompatibilityVerdict.Good      => "★★",
-            CompatibilityVerdict.Marginal  => "★",
-            CompatibilityVerdict.Bad       => "!",
+            CompatibilityVerdict.Recommended => "★★",
+            CompatibilityVerdict.Minimum   => "★",
+            CompatibilityVerdict.Below     => "!",
             _                              => "X"
         };
     }

@@ -69,8 +69,8 @@ public partial class BenchmarkViewModel : ExportableViewModel
             new CompressionBenchmark(16 * 1024 * 1024, true),
             new DiskBenchmark(DiskAccessPattern.SequentialWrite, null, 256L * 1024 * 1024),
             new DiskBenchmark(DiskAccessPattern.SequentialRead, null, 256L * 1024 * 1024),
-            new DiskBenchmark(DiskAccessPattern.Random4KWrite, null, 256L * 1024 * 1024),
-            new DiskBenchmark(DiskAccessPattern.Random4KRead, null, 256L * 1024 * 1024),
+            new DiskBenchmark(DiskAccessPattern.RandomWrite4K, null, 256L * 1024 * 1024),
+            new DiskBenchmark(DiskAccessPattern.RandomRead4K, null, 256L * 1024 * 1024),
             new GpuRenderBenchmark()
         };
         await RunSequenceAsync(tests, "bench.status_all_done");
@@ -197,10 +197,10 @@ public partial class BenchmarkViewModel : ExportableViewModel
     private async Task RunDiskSeqReadAsync() => await RunOne(new DiskBenchmark(DiskAccessPattern.SequentialRead, null, 256L * 1024 * 1024));
 
     [RelayCommand(CanExecute = nameof(CanRun))]
-    private async Task RunDisk4KReadAsync() => await RunOne(new DiskBenchmark(DiskAccessPattern.Random4KRead, null, 256L * 1024 * 1024));
+    private async Task RunDisk4KReadAsync() => await RunOne(new DiskBenchmark(DiskAccessPattern.RandomRead4K, null, 256L * 1024 * 1024));
 
     [RelayCommand(CanExecute = nameof(CanRun))]
-    private async Task RunDisk4KWriteAsync() => await RunOne(new DiskBenchmark(DiskAccessPattern.Random4KWrite, null, 256L * 1024 * 1024));
+    private async Task RunDisk4KWriteAsync() => await RunOne(new DiskBenchmark(DiskAccessPattern.RandomWrite4K, null, 256L * 1024 * 1024));
 
     [RelayCommand(CanExecute = nameof(CanRun))]
     private async Task RunGpuAsync() => await RunOne(new GpuRenderBenchmark());

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.Text;
@@ -65,7 +66,7 @@ public partial class DiskHealthViewModel : ExportableViewModel {
     private void LoadHistory(DriveHealthItem item, string? serial) {
         // Drives without a serial get no history.
         if (string.IsNullOrEmpty(serial)) return;
-        var rows = Services.SmartHistory.GetHistory(serial!, days: 30);
+        var rows = Services.SmartHistory.GetHistory(serial!, maxEntries: 30);
         item.ReloadHistory(rows);
     }
 
@@ -90,7 +91,7 @@ public partial class DiskHealthViewModel : ExportableViewModel {
                     // Setting through the indexer replaces the item, so the view gets a replace
                     // notification.
                     Drives[i] = Drives[i].WithSmart(health);
-                    Drives[i].ReloadHistory(Services.SmartHistory.GetHistory(Drives[i].Serial, days: 30));
+                    Drives[i].ReloadHistory(Services.SmartHistory.GetHistory(Drives[i].Serial, maxEntries: 30));
                 }
             }
             // Readings that match no drive by the same name test get a SMART-only card.
@@ -120,8 +121,8 @@ public partial class DiskHealthViewModel : ExportableViewModel {
         var sb = new StringBuilder();
         sb.AppendLine("Drive,Serial,RecordedUtc,Status,TemperatureC,HealthPercent,PowerOnHours,DataWrittenBytes,ReallocatedSectors,PendingSectors");
         foreach (var d in Drives) {
-            // int.MaxValue days takes the whole stored history, not the 30 days shown on cards.
-            var rows = Services.SmartHistory.GetHistory(d.Serial, days: int.MaxValue);
+            // int.MaxValue entries takes the whole stored history, not the 30 entries shown on cards.
+            var rows = Services.SmartHistory.GetHistory(d.Serial, maxEntries: int.MaxValue);
             foreach (var r in rows) {
                 sb.Append(Csv(d.Model)).Append(',')
                   .Append(Csv(r.DriveSerial)).Append(',')

@@ -159,7 +159,7 @@ public sealed partial class DriveHealthItem : ObservableObject
         foreach (var e in entries) History.Add(new SmartHistoryRow(e));
         TempSeries = entries.Where(e => e.TemperatureC.HasValue)
                             .OrderBy(e => e.RecordedAtUtc)
-                            .Select(e => e.TemperatureC!.Value).ToList();
+                            .Select(e => (double)e.TemperatureC!.Value).ToList();
         // These are plain or computed properties with no change tracking of their own, so they are
         // raised by hand after each reload.
         OnPropertyChanged(nameof(HasHistory));

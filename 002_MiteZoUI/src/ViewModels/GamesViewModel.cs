@@ -53,9 +53,9 @@ public partial class GamesViewModel : ObservableObject
             foreach (var r in checker.CheckAll(s).OrderByDescending(r => r.Verdict))
                 Results.Add(r);
 
-            int runs = Results.Count(r => r.Verdict == CompatibilityVerdict.Runs);
-            int warn = Results.Count(r => r.Verdict == CompatibilityVerdict.Warning);
-            int blocked = Results.Count(r => r.Verdict == CompatibilityVerdict.Blocked);
+            int runs = Results.Count(r => r.Verdict is CompatibilityVerdict.Excellent or CompatibilityVerdict.Recommended);
+            int warn = Results.Count(r => r.Verdict == CompatibilityVerdict.Minimum);
+            int blocked = Results.Count(r => r.Verdict == CompatibilityVerdict.MinimumNotMet);
             // Runs and Warning are counted together. The last figure is every verdict that is none
             // of the three. For example, 10 results with 6 runs, 2 warnings and 1 blocked give 8,
             // 1 and 1.

@@ -92,7 +92,7 @@ public partial class ReportViewModel : ObservableObject
                 {
                     await html.ExportSectionsAsync(fs, snap, readings,
                         _bench.Session.Results.Count > 0 ? _bench.Session : null,
-                        _diag.LastReport, sections: null, L: k => MiteZo.UI.Services.Localization.Instance[k]);
+                        _diag.LastReport, sections: null, translator: k => MiteZo.UI.Services.Localization.Instance[k]);
                 }
                 else
                 {

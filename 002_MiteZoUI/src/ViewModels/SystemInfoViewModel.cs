@@ -27,7 +27,7 @@ public partial class SystemInfoViewModel : ExportableViewModel
 
     [ObservableProperty] private string _batteryReportStatus = "";
 
-    public SystemInfoViewModel(AppServices services) : base(services)
+    public SystemInfoViewModel(AppServices services)
     {
         GenerateBatteryReportCommand = new AsyncRelayCommand(GenerateBatteryReportAsync);
         // Copy the full hash (not just the short fingerprint).

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MiteZo.UI;
+
+public partial class App : Application
+{
+}

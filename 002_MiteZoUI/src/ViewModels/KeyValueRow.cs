@@ -1,0 +1,3 @@
+namespace MiteZo.UI.ViewModels;
+
+public sealed record KeyValueRow(string Key, string Value);

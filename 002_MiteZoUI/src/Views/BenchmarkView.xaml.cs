@@ -1,0 +1,7 @@
+using System.Runtime.Versioning;
+using System.Windows.Controls;
+
+namespace MiteZo.UI.Views;
+
+[SupportedOSPlatform("windows")]
+public partial class BenchmarkView : UserControl { public BenchmarkView() => InitializeComponent(); }

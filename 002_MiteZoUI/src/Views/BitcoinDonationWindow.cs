@@ -1,0 +1,6 @@
+namespace MiteZo.UI.Views;
+
+public static class BitcoinDonationWindow
+{
+    public static void ShowModal() { }
+}
