@@ -1,12 +1,38 @@
+using System.Diagnostics;
 using System.Runtime.Versioning;
 
 namespace MiteZo.Diagnose;
 
+/// <summary>
+/// Exports every third-party driver package with pnputil, and installs the packages of such an
+/// export back. Output holds pnputil's stdout and stderr.
+/// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class DriverBackupService
 {
-    public Task<Result> BackupAsync(string folder, CancellationToken ct = default) => throw new NotImplementedException();
-    public Task<Result> RestoreAsync(string folder, CancellationToken ct = default) => throw new NotImplementedException();
+    /// <summary>pnputil's "a reboot is required to finish" code.</summary>
+    private const int RebootRequired = 3010;
+
+    public Task<Result> BackupAsync(string folder, CancellationToken ct = default) =>
+        RunAsync(["/export-driver", "*", folder], ct);
+
+    public Task<Result> RestoreAsync(string folder, CancellationToken ct = default) =>
+        RunAsync(["/add-driver", Path.Combine(folder, "*.inf"), "/subdirs", "/install"], ct);
 
     public sealed record Result(bool Success, string Output, TimeSpan Duration);
+
+    private static async Task<Result> RunAsync(string[] args, CancellationToken ct)
+    {
+        var sw = Stopwatch.StartNew();
+        try
+        {
+            var (code, stdout, stderr) = await ToolProcess.RunAsync("pnputil", args, ct);
+            var output = string.IsNullOrWhiteSpace(stderr) ? stdout : stdout + Environment.NewLine + stderr;
+            return new Result(code is 0 or RebootRequired, output, sw.Elapsed);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return new Result(false, ex.Message, sw.Elapsed);
+        }
+    }
 }

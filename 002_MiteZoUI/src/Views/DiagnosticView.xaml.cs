@@ -10,6 +10,14 @@ namespace MiteZo.UI.Views;
 public partial class DiagnosticView : UserControl
 {
     public DiagnosticView() => InitializeComponent();
+
+    // Opens a recommended product's link in the default browser.
+    private void OnRequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+    {
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = e.Uri.AbsoluteUri, UseShellExecute = true }); }
+        catch { }
+        e.Handled = true;
+    }
 }
 
 [SupportedOSPlatform("windows")]

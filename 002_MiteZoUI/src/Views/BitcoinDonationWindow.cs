@@ -1,6 +1,0 @@
-namespace MiteZo.UI.Views;
-
-public static class BitcoinDonationWindow
-{
-    public static void ShowModal() { }
-}
