@@ -34,15 +34,9 @@ public sealed class SystemStateDiagnostic : IDiagnostic
 
         var uptime = TimeSpan.FromMilliseconds(Environment.TickCount64);
         int days = (int)uptime.TotalDays;
-        if (days >= 30)
+        if (days >= 7)
             findings.Add(new DiagnosticFinding(
-                Category, DiagnosticSeverity.Warning,
-                string.Format(Strings.T("diag.system.uptime.title"), days),
-                Strings.T("diag.system.uptime.desc"),
-                Strings.T("diag.system.uptime.rec")));
-        else if (days >= 7)
-            findings.Add(new DiagnosticFinding(
-                Category, DiagnosticSeverity.Info,
+                Category, days >= 30 ? DiagnosticSeverity.Warning : DiagnosticSeverity.Info,
                 string.Format(Strings.T("diag.system.uptime.title"), days),
                 Strings.T("diag.system.uptime.desc"),
                 Strings.T("diag.system.uptime.rec")));
