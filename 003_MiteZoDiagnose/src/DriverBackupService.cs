@@ -13,6 +13,9 @@ public sealed class DriverBackupService
     /// <summary>pnputil's "a reboot is required to finish" code.</summary>
     private const int RebootRequired = 3010;
 
+    /// <summary>pnputil's ERROR_NO_MORE_ITEMS: the packages were added but no device needed updating.</summary>
+    private const int NoMoreItems = 259;
+
     public Task<Result> BackupAsync(string folder, CancellationToken ct = default) =>
         RunAsync(["/export-driver", "*", folder], ct);
 
@@ -28,7 +31,7 @@ public sealed class DriverBackupService
         {
             var (code, stdout, stderr) = await ToolProcess.RunAsync("pnputil", args, ct);
             var output = string.IsNullOrWhiteSpace(stderr) ? stdout : stdout + Environment.NewLine + stderr;
-            return new Result(code is 0 or RebootRequired, output, sw.Elapsed);
+            return new Result(code is 0 or RebootRequired or NoMoreItems, output, sw.Elapsed);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

@@ -29,12 +29,14 @@ public static class SystemTimelineService
             ct);
 
         // One boot is logged twice (Kernel-General 12 and EventLog 6005), as are a shutdown and an
-        // unexpected reboot; of events of one kind within 5 minutes only the earliest is kept.
+        // unexpected reboot; of those kinds only the earliest within 5 minutes is kept. Every other
+        // event is one occurrence and keeps its row.
         var kept = new List<TimelineEvent>();
         foreach (var r in records.Where(r => r.Kind is not null).OrderBy(r => r.Time))
         {
             var kind = r.Kind!.Value;
-            if (kept.Any(k => k.Kind == kind && (r.Time - k.Timestamp).TotalMinutes < 5)) continue;
+            if (kind is TimelineEventKind.BootStart or TimelineEventKind.Shutdown or TimelineEventKind.UnexpectedReboot
+                && kept.Any(k => k.Kind == kind && (r.Time - k.Timestamp).TotalMinutes < 5)) continue;
             kept.Add(new TimelineEvent(r.Time, kind, Title(kind), r.Detail));
         }
         kept.Reverse();

@@ -40,7 +40,6 @@ public interface ISensor
 
 public interface IHardware
 {
-    string Identifier { get; }
     string Name { get; }
     HardwareType HardwareType { get; }
     IHardware[] SubHardware { get; }
@@ -68,9 +67,8 @@ public sealed class StandInSensor(string identifier, string name, SensorType sen
 }
 
 /// <summary>A plugged-in device with its sensors and sub-devices.</summary>
-public sealed class StandInHardware(string identifier, string name, HardwareType hardwareType) : IHardware
+public sealed class StandInHardware(string name, HardwareType hardwareType) : IHardware
 {
-    public string Identifier { get; } = identifier;
     public string Name { get; } = name;
     public HardwareType HardwareType { get; } = hardwareType;
     public List<StandInSensor> SensorList { get; } = [];

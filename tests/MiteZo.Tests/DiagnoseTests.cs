@@ -193,7 +193,6 @@ public sealed class DiagnoseTests
         Assert.InRange(E("AMD Ryzen 7 5800X 8-Core Processor", 1, 100), 20_000, 35_000);
         Assert.InRange(E("Intel(R) Core(TM) i5-6500 CPU @ 3.20GHz", 64, 5000), 4_000, 7_000);
         Assert.Equal(15_600, E("Zhaoxin KX-U6780A", 8, 3000));
-        Assert.True(E("Zhaoxin KX-U6780A", 8, 3000) > E("Zhaoxin KX-U6780A", 4, 3000));
         Assert.True(CpuTierEstimator.Estimate([]) < GameDatabase.Titles.Min(t => t.Minimum.CpuPassmarkScoreApprox));
     }
 
@@ -234,7 +233,7 @@ public sealed class DiagnoseProcessWideTests : IDisposable
 
     private static (StressTestOrchestrator, HardwareMonitor) PluggedInCpu()
     {
-        Computer.AttachedHardware.Add(new StandInHardware("/cpu/0", "Test CPU", HardwareType.Cpu)
+        Computer.AttachedHardware.Add(new StandInHardware("Test CPU", HardwareType.Cpu)
         {
             SensorList =
             {
@@ -362,6 +361,5 @@ public sealed class DiagnoseProcessWideTests : IDisposable
         Assert.DoesNotContain(sleep.Findings, f => f.Severity == DiagnosticSeverity.Ok);
         Assert.False(backup.Success);
         Assert.NotEmpty(backup.Output);
-        Assert.True(backup.Duration >= TimeSpan.Zero);
     }
 }

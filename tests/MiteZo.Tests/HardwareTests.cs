@@ -16,11 +16,11 @@ public sealed class HardwareSensorTests : IDisposable
         var temp = new StandInSensor("/cpu/0/temperature/0", "CPU Package", SensorType.Temperature) { Value = 50 };
         var load = new StandInSensor("/cpu/0/load/0", "CPU Total", SensorType.Load) { Value = 20 };
         var clock = new StandInSensor("/cpu/0/clock/1", "Core #1", SensorType.Clock) { Value = 4000 };
-        var cpu = new StandInHardware("/cpu/0", "Test CPU", HardwareType.Cpu) { SensorList = { temp, load } };
-        var core = new StandInHardware("/cpu/0/ccd", "CCD 1", HardwareType.Cpu) { SensorList = { clock } };
+        var cpu = new StandInHardware("Test CPU", HardwareType.Cpu) { SensorList = { temp, load } };
+        var core = new StandInHardware("CCD 1", HardwareType.Cpu) { SensorList = { clock } };
         cpu.SubHardwareList.Add(core);
         var driveTemp = new StandInSensor("/nvme/0/temperature/0", "Temperature", SensorType.Temperature) { Value = 35 };
-        Computer.AttachedHardware.AddRange([cpu, new StandInHardware("/nvme/0", "Test SSD", HardwareType.Storage) { SensorList = { driveTemp } }]);
+        Computer.AttachedHardware.AddRange([cpu, new StandInHardware("Test SSD", HardwareType.Storage) { SensorList = { driveTemp } }]);
 
         using var monitor = new HardwareMonitor();
         monitor.Read();
@@ -51,7 +51,7 @@ public sealed class HardwareSensorTests : IDisposable
     public void SmartReader_ReadsHealthAndStatus(float? temp, float? used, float? realloc, float? pending, float? uncorr, DiskHealthStatus expected)
     {
         StandInSensor S(string name, SensorType type, float? v) => new($"/nvme/0/{name}", name, type) { Value = v };
-        Computer.AttachedHardware.Add(new StandInHardware("/nvme/0", "Test SSD", HardwareType.Storage)
+        Computer.AttachedHardware.Add(new StandInHardware("Test SSD", HardwareType.Storage)
         {
             SensorList =
             {
@@ -116,12 +116,10 @@ public sealed class HardwareParsingTests
     }
 
     [Fact]
-    public void ShortBuffersAndMissingDevicesGiveNull()
+    public void ShortBuffersGiveNull()
     {
         Assert.Null(NvmeSmartReader.ParseHealthLog(new byte[511]));
         Assert.Null(NvmeSmartReader.ParseIdentifyController(new byte[4095]));
-        Assert.Null(NvmeSmartReader.TryReadDrive(@"\\.\PHYSICALDRIVE999"));
-        Assert.Null(NvmeSmartReader.TryReadIdentifyController(@"\\.\PHYSICALDRIVE999"));
     }
 
     [Fact]

@@ -56,6 +56,7 @@ public partial class BenchmarkViewModel : ExportableViewModel
     }
 
     protected override string[] GetExportSections() => new[] { "bench" };
+    protected override BenchmarkSession? GetExportBenchmark() => Session.Results.Count > 0 ? Session : null;
 
     [RelayCommand(CanExecute = nameof(CanRun))]
     private async Task RunAllAsync()

@@ -34,6 +34,7 @@ public partial class DiagnosticViewModel : ExportableViewModel {
     private readonly PrescriptionEngine _prescriber = new((AffiliateLinkProvider?)null);
 
     protected override string[] GetExportSections() => new[] { "diag" };
+    protected override DiagnosticReport? GetExportDiagnostics() => LastReport;
 
     public DiagnosticViewModel(AppServices services) {
         Summary = Localization.Instance["diag.status_hint"];

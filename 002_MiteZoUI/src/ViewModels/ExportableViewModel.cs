@@ -19,6 +19,10 @@ public abstract class ExportableViewModel : ObservableObject
     /// <summary>IDs of HtmlReportExporter sections that represent this page.</summary>
     protected abstract string[] GetExportSections();
 
+    /// <summary>The page's own data for the bench and diag sections; null where the page has none.</summary>
+    protected virtual BenchmarkSession? GetExportBenchmark() => null;
+    protected virtual DiagnosticReport? GetExportDiagnostics() => null;
+
     public IAsyncRelayCommand ExportPageCommand { get; }
 
     protected ExportableViewModel()
@@ -52,7 +56,7 @@ public abstract class ExportableViewModel : ObservableObject
             // complete report.
             await using (var fs = File.Create(dlg.FileName))
             {
-                await exporter.ExportSectionsAsync(fs, snapshot, latest, null, null, GetExportSections(),
+                await exporter.ExportSectionsAsync(fs, snapshot, latest, GetExportBenchmark(), GetExportDiagnostics(), GetExportSections(),
                     k => Localization.Instance[k]);
             }
 
