@@ -53,6 +53,7 @@ public sealed class DiagnosticEngine
                 var findings = await diag.RunAsync(snapshot, sensors, ct);
                 report.Findings.AddRange(findings);
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 // A check that throws is recorded as a Warning under its own category, and the

@@ -34,7 +34,8 @@ public sealed class PnpDeviceDiagnostic : IDiagnostic
             int errorCount = 0;
             var descriptions = new List<string>(4);
 
-            foreach (ManagementObject mo in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject mo in results)
             {
                 ct.ThrowIfCancellationRequested();
                 using (mo)

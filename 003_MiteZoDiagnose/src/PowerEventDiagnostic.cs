@@ -131,7 +131,7 @@ public sealed class PowerEventDiagnostic : IDiagnostic
         try { return QueryTimes(xpath, cutoff, ct); }
         catch (UnauthorizedAccessException) { denied = true; return new(); }
         catch (OperationCanceledException) { throw; }
-        catch { return new(); }
+        catch (EventLogNotFoundException) { return new(); }
     }
 
     private static List<DateTime> QueryTimes(string xpath, DateTime cutoff, CancellationToken ct)

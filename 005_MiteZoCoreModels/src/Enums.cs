@@ -19,7 +19,7 @@ public enum CompatibilityVerdict { MinimumNotMet, Below, Minimum, Recommended, E
 public enum BenchmarkKind
 {
     SingleCpu, MultiCpu, MemoryBandwidth, CpuCompressSt, CpuCompressMt,
-    DiskSeqWrite, DiskSeqRead, DiskRandomWrite4K, DiskRandomRead4K, GpuFill,
+    DiskSeqWrite, DiskSeqRead, DiskRandomWrite4K, DiskRandomRead4K, GpuFill, CpuAes,
 }
 
 public enum AutostartSource { RegistryCurrentUser, RegistryLocalMachine, StartupFolderUser, StartupFolderCommon }

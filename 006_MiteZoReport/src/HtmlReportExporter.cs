@@ -52,9 +52,8 @@ public sealed class HtmlReportExporter : IReportExporter
         DiagnosticReport? diag = null,
         CancellationToken ct = default)
     {
-        // Passes an identity translator, so every label is written as its raw key and no section
-        // is filtered out.
-        await ExportSectionsAsync(output, snapshot, sensors, bench, diag, sections: null, translator: k => k, ct);
+        // No translator is passed, so labels come from Strings.T and no section is filtered out.
+        await ExportSectionsAsync(output, snapshot, sensors, bench, diag, sections: null, translator: null, ct);
     }
 
     public async Task ExportSectionsAsync(
@@ -70,8 +69,9 @@ public sealed class HtmlReportExporter : IReportExporter
         // Starts at 16 KB so typical reports fill the builder with few or no regrowths; the whole
         // page is built in memory before any byte is written.
         var sb = new StringBuilder(16 * 1024);
-        // Translated labels + section filter. `null` sections = include all.
-        translator ??= k => k;
+        // Translated labels + section filter. `null` sections = include all. Without a translator a
+        // key that Strings.T leaves untranslated gives null, so the readable fallback is written.
+        translator ??= k => Strings.T(k) is var t && t != k ? t : null!;
         BuildHtml(sb, snapshot, sensors, bench, diag, sections, translator);
         // Encodes without a byte-order mark, which is consistent with the meta charset declared in
         // the head.
@@ -88,8 +88,7 @@ public sealed class HtmlReportExporter : IReportExporter
         bool All(string name) => sections is null || sections.Contains(name, StringComparer.OrdinalIgnoreCase);
         sb.AppendFormat("<!doctype html><html lang=\"{0}\"><head><meta charset=\"utf-8\"/>",
             CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
-        // The fallback only applies when the translator returns null; the identity translator
-        // returns the key itself, so the title becomes the key text. The translated string is
+        // The fallback only applies when the translator returns null. The translated string is
         // inserted without HTML encoding.
         sb.AppendFormat("<title>{0}</title>", T("report.title_file") ?? "MiteZo Report");
         sb.AppendLine("<style>"); sb.AppendLine(Css); sb.AppendLine("</style></head><body>");

@@ -24,7 +24,7 @@ public class BenchmarkTests
     public static TheoryData<IBenchmark, BenchmarkKind, string> CpuAndMemory => new()
     {
         { new MemoryBandwidthBenchmark(16, 2), BenchmarkKind.MemoryBandwidth, "GB/s" },
-        { new AesEncryptionBenchmark(64 * 1024, 8), BenchmarkKind.CpuCompressMt, "MB/s" },
+        { new AesEncryptionBenchmark(64 * 1024, 8), BenchmarkKind.CpuAes, "MB/s" },
         { new CompressionBenchmark(1024 * 1024, multiThread: false), BenchmarkKind.CpuCompressSt, "MB/s" },
         { new CompressionBenchmark(1024 * 1024, multiThread: true), BenchmarkKind.CpuCompressMt, "MB/s" },
     };
@@ -69,6 +69,20 @@ public class BenchmarkTests
         Assert.True(r.Passed);
         Assert.Equal(0, r.ErrorCount);
         Assert.Equal(16L * 1024 * 1024, r.BytesTested);
+    }
+
+    [Fact]
+    public async Task MemoryIntegrity_AllocatesTwoGigabytes_AndRunsUntilCancelled()
+    {
+        using var cts = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            new MemoryIntegrityTest(2048, 1).RunAsync(new CancelOnReport(cts), cts.Token));
+    }
+
+    private sealed class CancelOnReport(CancellationTokenSource cts) : IProgress<double>
+    {
+        public void Report(double value) => cts.Cancel();
     }
 
     [Fact]

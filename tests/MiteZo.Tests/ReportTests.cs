@@ -34,6 +34,10 @@ public class ReportTests
         Assert.DoesNotContain("Disk One", html);
         Assert.DoesNotContain("<CPU>", html);
         Assert.Contains("T:report.title_header", html);
+
+        var plain = await Render(s => ((MiteZo.Core.Abstractions.IReportExporter)new HtmlReportExporter()).ExportAsync(s, Snapshot(), []));
+        Assert.Contains("<h1>MiteZo Diagnostic Report</h1>", plain);
+        Assert.DoesNotContain("report.title_header", plain);
     }
 
     [Fact]

@@ -23,10 +23,11 @@ public partial class AdBannerControl : UserControl
 
     /// <summary>
     /// Async void event handler, so an exception from environment creation or navigation is not
-    /// caught here.
+    /// caught here. It runs once: a later Loaded finds the view already set up.
     /// </summary>
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        Loaded -= OnLoaded;
         // The banner uses its own WebView2 profile folder under
         // LocalApplicationData/MiteZo/WebView2/AdBanner.
         var cacheRoot = System.IO.Path.Combine(

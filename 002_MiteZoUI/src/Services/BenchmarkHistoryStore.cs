@@ -17,14 +17,14 @@ public sealed class BenchmarkHistoryStore
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "MiteZo", "benchmark_history.json");
 
-    private List<BenchmarkResult> Load()
+    private List<BenchmarkResult> Load(bool throwOnIoError = false)
     {
         try
         {
             if (File.Exists(FilePath))
                 return JsonSerializer.Deserialize<List<BenchmarkResult>>(File.ReadAllText(FilePath)) ?? new();
         }
-        catch { }
+        catch (Exception ex) when (!throwOnIoError || ex is not (IOException or UnauthorizedAccessException)) { }
         return new();
     }
 
@@ -38,7 +38,8 @@ public sealed class BenchmarkHistoryStore
     {
         try
         {
-            var all = Load();
+            // A file that can't be read now is left as it is rather than replaced by this result.
+            var all = Load(throwOnIoError: true);
             all.Add(result);
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(all));

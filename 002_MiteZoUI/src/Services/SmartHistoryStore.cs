@@ -22,14 +22,15 @@ public sealed class SmartHistoryStore
 
     private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = false };
 
-    public List<SmartHistoryEntry> Load()
+    /// <summary>A file that exists but can't be read now throws when <paramref name="throwOnIoError"/> is set.</summary>
+    public List<SmartHistoryEntry> Load(bool throwOnIoError = false)
     {
         try
         {
             if (File.Exists(FilePath))
                 return JsonSerializer.Deserialize<List<SmartHistoryEntry>>(File.ReadAllText(FilePath), JsonOpts) ?? new();
         }
-        catch { }
+        catch (Exception ex) when (!throwOnIoError || ex is not (IOException or UnauthorizedAccessException)) { }
         return new();
     }
 
@@ -37,9 +38,9 @@ public sealed class SmartHistoryStore
     {
         try
         {
-            // Load returns an empty list on a missing or unreadable file, so a corrupt file is
-            // replaced by only the new entries.
-            var all = Load();
+            // Load returns an empty list on a missing or corrupt file, so a corrupt file is replaced
+            // by only the new entries; a file that can't be read now is left as it is.
+            var all = Load(throwOnIoError: true);
             all.AddRange(newEntries);
 
             // Trim: keep the most recent MaxPerDrive per serial

@@ -83,13 +83,14 @@ public partial class BenchmarkViewModel : ExportableViewModel
         IsRunning = true;
         // A fresh source per run; a cancel only affects the run that is current.
         _cts = new CancellationTokenSource();
+        var errors = new List<string>();
         try
         {
             foreach (var t in tests)
             {
                 // Cancellation is checked between tests as well as inside each test's own token
                 // handling.
-                if (_cts.IsCancellationRequested) break;
+                _cts.Token.ThrowIfCancellationRequested();
                 CurrentTest = t.DisplayName;
                 Status = Localization.Instance["status.running"] + t.DisplayName;
                 // Progress<T> posts to the context it is created on, so building it here on the UI
@@ -107,12 +108,12 @@ public partial class BenchmarkViewModel : ExportableViewModel
                 }
                 catch (Exception ex)
                 {
-                    // Any other failure only sets the status, and the sequence moves on to the
-                    // next test.
-                    Status = Localization.Instance["status.error"] + t.DisplayName + ": " + ex.Message;
+                    // Any other failure sets the status and is kept for the final status, and the
+                    // sequence moves on to the next test.
+                    errors.Add(Status = Localization.Instance["status.error"] + t.DisplayName + ": " + ex.Message);
                 }
             }
-            Status = Localization.Instance[doneStatusKey];
+            Status = errors.Count > 0 ? string.Join(" · ", errors) : Localization.Instance[doneStatusKey];
         }
         catch (OperationCanceledException)
         {
@@ -150,7 +151,7 @@ public partial class BenchmarkViewModel : ExportableViewModel
         {
             foreach (var t in tests)
             {
-                if (_cts.IsCancellationRequested) break;
+                _cts.Token.ThrowIfCancellationRequested();
                 CurrentTest = t.DisplayName;
                 Status = Localization.Instance["status.running"] + t.DisplayName;
                 var progress = new Progress<double>(p => Progress = p);

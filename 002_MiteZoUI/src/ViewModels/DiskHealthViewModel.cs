@@ -79,13 +79,16 @@ public partial class DiskHealthViewModel : ExportableViewModel {
             var smartReader = Services.SmartReader;
             var readings = await Task.Run(() => smartReader.ReadAll());
             // A reading is matched by model name containing the drive name or the reverse,
-            // ignoring case; without a match, the reading at the same index is used.
+            // ignoring case (a blank name matches nothing); without a match, the reading at the
+            // same index is used.
+            var used = new HashSet<DriveSmartSnapshot>();
             for (var i = 0; i < Drives.Count && i < readings.Count; i++) {
-                var smart = readings.FirstOrDefault(s =>
+                var smart = readings.FirstOrDefault(s => s.DriveName.Length > 0 && Drives[i].ModelShort.Length > 0 && (
                     s.DriveName.Contains(Drives[i].ModelShort, StringComparison.OrdinalIgnoreCase) ||
-                    Drives[i].ModelShort.Contains(s.DriveName, StringComparison.OrdinalIgnoreCase))
+                    Drives[i].ModelShort.Contains(s.DriveName, StringComparison.OrdinalIgnoreCase)))
                     ?? (i < readings.Count ? readings[i] : null);
                 if (smart is not null) {
+                    used.Add(smart);
                     // NVMe supplement data replaces the raw health only when it returns a value.
                     var health = Services.SmartReader.SupplementNvme(smart.Health, Drives[i].DevicePath) ?? smart.Health;
                     // Setting through the indexer replaces the item, so the view gets a replace
@@ -94,11 +97,12 @@ public partial class DiskHealthViewModel : ExportableViewModel {
                     Drives[i].ReloadHistory(Services.SmartHistory.GetHistory(Drives[i].Serial, maxEntries: 30));
                 }
             }
-            // Readings that match no drive by the same name test get a SMART-only card.
+            // Readings that no drive took and that match no drive by the same name test get a
+            // SMART-only card.
             foreach (var s in readings) {
-                if (!Drives.Any(d =>
+                if (!used.Contains(s) && !Drives.Any(d => s.DriveName.Length > 0 && d.ModelShort.Length > 0 && (
                     d.ModelShort.Contains(s.DriveName, StringComparison.OrdinalIgnoreCase) ||
-                    s.DriveName.Contains(d.ModelShort, StringComparison.OrdinalIgnoreCase)))
+                    s.DriveName.Contains(d.ModelShort, StringComparison.OrdinalIgnoreCase))))
                     Drives.Add(DriveHealthItem.FromSmartOnly(s.DriveName, s.Health));
             }
         }
@@ -138,7 +142,7 @@ public partial class DiskHealthViewModel : ExportableViewModel {
             }
         }
         try { File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8); }
-        catch { /* best-effort */ }
+        catch (Exception ex) { System.Windows.MessageBox.Show(loc["status.error"] + ex.Message, "MiteZo"); }
     }
 
     /// <summary>

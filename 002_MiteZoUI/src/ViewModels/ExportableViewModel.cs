@@ -69,8 +69,9 @@ public abstract class ExportableViewModel : ObservableObject
             }
             catch { }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Windows.MessageBox.Show(Localization.Instance["status.error"] + ex.Message, "MiteZo");
         }
     }
 }

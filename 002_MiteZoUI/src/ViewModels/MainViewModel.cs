@@ -50,6 +50,7 @@ public partial class MainViewModel : ObservableObject
     /// the title from it.
     /// </summary>
     private string _currentPageKey = "page.dashboard";
+    private string _readyText;
     private const string KofiUrl = "https://ko-fi.com/example-dev";
     private const string BitcoinAddress = "YOUR_BITCOIN_ADDRESS";
 
@@ -83,7 +84,7 @@ public partial class MainViewModel : ObservableObject
         // Set through the fields because no view is bound yet, so no change notification is
         // needed.
         _currentPageTitle = loc["page.dashboard"];
-        _statusText = loc["status.ready"];
+        _statusText = _readyText = loc["status.ready"];
         loc.LanguageChanged += OnLanguageChanged;
 
         NavigateCommand = new RelayCommand<string>(Navigate);
@@ -116,6 +117,7 @@ public partial class MainViewModel : ObservableObject
             // Keep whatever partial snapshot is cached so the UI doesn't blank out.
             Dashboard.ApplySnapshot(_services.CachedSnapshot);
             DiskHealth.ApplySnapshot(_services.CachedSnapshot);
+            _services.Polling.Start();
         }
     }
 
@@ -123,10 +125,11 @@ public partial class MainViewModel : ObservableObject
     {
         var loc = Localization.Instance;
         CurrentPageTitle = loc[_currentPageKey];
-        // Only a status that shows the English "Ready" or the current language's ready text is
+        // Only a status that shows the English "Ready" or the ready text of the previous language is
         // replaced. Loading, monitoring and error texts keep their previous wording.
-        if (StatusText == "Ready" || StatusText == Localization.Instance["status.ready"])
+        if (StatusText == "Ready" || StatusText == _readyText)
             StatusText = loc["status.ready"];
+        _readyText = loc["status.ready"];
     }
 
     private void Navigate(string? key)
@@ -168,7 +171,7 @@ public partial class MainViewModel : ObservableObject
             StatusText = string.Format(Localization.Instance["app.btc_copied"], BitcoinAddress);
             BitcoinDonationWindow.ShowModal();
         }
-        catch { }
+        catch (Exception ex) { StatusText = Localization.Instance["status.error"] + ex.Message; }
     }
 
     private static void OpenUrl(string url)

@@ -69,9 +69,10 @@ public partial class ProcessesViewModel : ObservableObject
     {
         IsRefreshing = true;
         // Cancels any capture still running, so an auto-refresh tick that fires while a manual
-        // refresh is in flight replaces it, and the older call ends up in the cancelled branch.
+        // refresh is in flight replaces it, and the older call ends up in the cancelled branch,
+        // leaving the status and the busy flag to the newer one.
         _cts?.Cancel();
-        _cts = new System.Threading.CancellationTokenSource();
+        var cts = _cts = new System.Threading.CancellationTokenSource();
 
         try
         {
@@ -88,7 +89,7 @@ public partial class ProcessesViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            Status = Localization.Instance["status.cancelled"];
+            if (_cts == cts) Status = Localization.Instance["status.cancelled"];
         }
         catch (Exception ex)
         {
@@ -96,7 +97,7 @@ public partial class ProcessesViewModel : ObservableObject
         }
         finally
         {
-            IsRefreshing = false;
+            if (_cts == cts) IsRefreshing = false;
         }
     }
 

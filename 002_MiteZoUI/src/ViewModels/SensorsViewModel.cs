@@ -90,8 +90,7 @@ public partial class SensorsViewModel : ExportableViewModel
 
     private void ResetMinMax()
     {
-        // Only the displayed strings are cleared; the next Update shows whatever Min and Max the
-        // reading carries.
+        // Each row then keeps its own Min and Max from the values that follow.
         foreach (var r in Rows) r.ResetMinMax();
     }
 
@@ -158,15 +157,26 @@ public sealed partial class SensorRow : ObservableObject
     public string SensorKind { get; }
     public int SortKey { get; }
 
+    // Set by ResetMinMax: from then on Min and Max come from the values seen since the reset.
+    private bool _ownMinMax;
+    private double? _minSinceReset, _maxSinceReset;
+
     public void Update(SensorReading r)
     {
         Value = r.FormattedValue;
+        if (_ownMinMax && r.Value is { } v)
+        {
+            _minSinceReset = Math.Min(_minSinceReset ?? v, v);
+            _maxSinceReset = Math.Max(_maxSinceReset ?? v, v);
+        }
+        var min = _ownMinMax ? _minSinceReset : r.Min;
+        var max = _ownMinMax ? _maxSinceReset : r.Max;
         // A missing Min or Max shows as a dash instead of a formatted number.
-        Min = r.Min.HasValue ? Core.Models.SensorKindExtensions.Format(r.Kind, r.Min.Value) : "—";
-        Max = r.Max.HasValue ? Core.Models.SensorKindExtensions.Format(r.Kind, r.Max.Value) : "—";
+        Min = min.HasValue ? Core.Models.SensorKindExtensions.Format(r.Kind, min.Value) : "—";
+        Max = max.HasValue ? Core.Models.SensorKindExtensions.Format(r.Kind, max.Value) : "—";
     }
 
-    public void ResetMinMax() { Min = "—"; Max = "—"; }
+    public void ResetMinMax() { Min = "—"; Max = "—"; _ownMinMax = true; _minSinceReset = _maxSinceReset = null; }
 
     /// <summary>Improves labels for LibreHardwareMonitor composite CPU temp sensors.</summary>
     private static string FriendlyName(SensorReading r)

@@ -161,9 +161,9 @@ public partial class SettingsViewModel : ObservableObject
     {
         if (_isInitializing) return;
         // Registration is tried before saving. The chosen value is still saved even if
-        // registration fails.
+        // registration fails, and the failure replaces the saved status.
         var ok = value ? AutoStartService.Enable() : AutoStartService.Disable();
-        if (!ok) Status = "Auto-start registration failed.";
         PushSettings();
+        if (!ok) Status = "Auto-start registration failed.";
     }
 }

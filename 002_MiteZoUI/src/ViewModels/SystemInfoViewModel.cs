@@ -110,10 +110,11 @@ public partial class SystemInfoViewModel : ExportableViewModel
             }
             items.Sort((a, b) =>
             {
-                // Sort newest first when both dates parse; otherwise treat them as equal.
-                bool aOk = DateTime.TryParse(a.InstalledOn, out var da);
-                bool bOk = DateTime.TryParse(b.InstalledOn, out var db);
-                return (aOk && bOk) ? db.CompareTo(da) : 0;
+                // Sort newest first; a date that does not parse reads as DateTime.MinValue and
+                // sorts last.
+                DateTime.TryParse(a.InstalledOn, out var da);
+                DateTime.TryParse(b.InstalledOn, out var db);
+                return db.CompareTo(da);
             });
             foreach (var u in items) Updates.Add(u);
         }

@@ -30,7 +30,8 @@ public sealed class ProcessMonitor
             catch { /* access denied, etc. */ }
         }
 
-        await Task.Delay(sampleIntervalMs, ct);
+        try { await Task.Delay(sampleIntervalMs, ct); }
+        catch (OperationCanceledException) { foreach (var p in processes) p.Dispose(); throw; }
 
         var deltas = new List<ProcessRow>(processes.Length);
         foreach (var p in processes)

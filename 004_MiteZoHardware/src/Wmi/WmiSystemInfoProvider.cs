@@ -97,11 +97,8 @@ public sealed class WmiSystemInfoProvider : ISystemInfoProvider
         bool uefi = false;
         try
         {
-            foreach (var cs in WmiHelpers.Query("SELECT * FROM Win32_ComputerSystem"))
-            using (cs)
-            {
-                uefi = WmiHelpers.Str(cs, "BootupState").Contains("Normal");
-            }
+            // The firmware type the system booted with; 2 is FirmwareTypeUefi.
+            uefi = GetFirmwareType(out var firmwareType) && firmwareType == 2;
         }
         catch { }
 
@@ -138,6 +135,9 @@ public sealed class WmiSystemInfoProvider : ISystemInfoProvider
             TpmPresent = tpm,
         };
     }
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern bool GetFirmwareType(out int firmwareType);
 
     private static MotherboardInfo QueryMotherboard()
     {
@@ -424,8 +424,8 @@ public sealed class WmiSystemInfoProvider : ISystemInfoProvider
     private static SmartHealth? MatchSmartByModel(string wmiModel, IReadOnlyList<DriveSmartSnapshot> snapshots)
     {
         // Matching has two passes. No snapshot can be claimed by an earlier containment match
-        // before an exact match for the same model has been checked.
-        if (snapshots.Count == 0) return null;
+        // before an exact match for the same model has been checked. A blank model matches nothing.
+        if (snapshots.Count == 0 || string.IsNullOrWhiteSpace(wmiModel)) return null;
         // Exact match first, then a containment match ignoring spaces and case.
         foreach (var s in snapshots)
         {
@@ -439,7 +439,7 @@ public sealed class WmiSystemInfoProvider : ISystemInfoProvider
             // match a longer drive name.
             string a = s.DriveName.Replace(" ", "", StringComparison.Ordinal).ToUpperInvariant();
             string b = wmiModel.Replace(" ", "", StringComparison.Ordinal).ToUpperInvariant();
-            if (a.Contains(b) || b.Contains(a)) return s.Health;
+            if (a.Length > 0 && (a.Contains(b) || b.Contains(a))) return s.Health;
         }
         return null;
     }

@@ -22,10 +22,7 @@ public sealed class AesEncryptionBenchmark : IBenchmark
         _iterations = iterations;
     }
 
-    /// <summary>
-    /// This reports the multi-thread compression kind.
-    /// </summary>
-    public BenchmarkKind Kind => BenchmarkKind.CpuCompressMt;
+    public BenchmarkKind Kind => BenchmarkKind.CpuAes;
     public string DisplayName => "CPU AES-256-GCM throughput";
 
     public Task<BenchmarkResult> RunAsync(IProgress<double>? progress = null, CancellationToken ct = default)

@@ -85,7 +85,7 @@ public sealed class GpuRenderBenchmark : IBenchmark
             }
 
             // Readback a single pixel via staging copy — forces GPU to finish all prior commands
-            context.CopySubresourceRegion(stagingTex, 0, 0, 0, 0, rt, 0, null);
+            context.CopySubresourceRegion(stagingTex, 0, 0, 0, 0, rt, 0, new Box(0, 0, 0, 1, 1, 1));
             // Mapping for read blocks until the copy, and so every earlier clear, has finished.
             context.Map(stagingTex, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out _);
             context.Unmap(stagingTex, 0);

@@ -15,8 +15,8 @@ public sealed class MemoryBandwidthBenchmark : IBenchmark
     public MemoryBandwidthBenchmark(int bufferMB = 256, int iterations = 20)
     {
         // The buffer is at least 16 MB and at least one iteration runs, so the division by elapsed
-        // time always has real work behind it.
-        _bufferMB = Math.Max(16, bufferMB);
+        // time always has real work behind it. At most 2047 MB fit in one array.
+        _bufferMB = Math.Clamp(bufferMB, 16, 2047);
         _iterations = Math.Max(1, iterations);
     }
 
@@ -28,7 +28,7 @@ public sealed class MemoryBandwidthBenchmark : IBenchmark
         return Task.Run(() =>
         {
             var started = DateTime.UtcNow;
-            // This is int arithmetic, so a bufferMB of 2048 or more overflows.
+            // The buffer is at most 2047 MB, so this int product does not overflow.
             int bytes = _bufferMB * 1024 * 1024;
             byte[] src = new byte[bytes];
             byte[] dst = new byte[bytes];

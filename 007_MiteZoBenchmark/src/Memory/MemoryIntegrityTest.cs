@@ -36,10 +36,16 @@ public sealed class MemoryIntegrityTest
             long sizeBytes = totalBytes;
 
             var sw = Stopwatch.StartNew();
-            byte[] buf;
+            // One array holds less than 2 GB, so the block is split into 1 GB chunks: byte i is
+            // buf[i >> 30][i & ChunkMask].
+            byte[][] buf;
             // An allocation failure is reported as a result rather than thrown. Cancellation still
             // throws.
-            try { buf = new byte[sizeBytes]; }
+            try
+            {
+                buf = new byte[(sizeBytes + ChunkMask) >> 30][];
+                for (int c = 0; c < buf.Length; c++) buf[c] = new byte[Math.Min(ChunkMask + 1, sizeBytes - ((long)c << 30))];
+            }
             catch (OutOfMemoryException)
             {
                 sw.Stop();
@@ -58,10 +64,10 @@ public sealed class MemoryIntegrityTest
                 foreach (byte pat in Patterns)
                 {
                     ct.ThrowIfCancellationRequested();
-                    for (long i = 0; i < sizeBytes; i++) buf[i] = pat;
+                    for (long i = 0; i < sizeBytes; i++) buf[i >> 30][i & ChunkMask] = pat;
                     for (long i = 0; i < sizeBytes; i++)
                     {
-                        if (buf[i] != pat) errors++;
+                        if (buf[i >> 30][i & ChunkMask] != pat) errors++;
                     }
                     progress?.Report((double)(++step) / totalSteps);
                 }
@@ -71,10 +77,10 @@ public sealed class MemoryIntegrityTest
                 // Multiplying by 31 gives neighbouring bytes different values, and adding the pass
                 // number shifts the pattern on every pass. Byte i holds the low 8 bits of
                 // i*31+pass.
-                for (long i = 0; i < sizeBytes; i++) buf[i] = (byte)((i * 31) + pass);
+                for (long i = 0; i < sizeBytes; i++) buf[i >> 30][i & ChunkMask] = (byte)((i * 31) + pass);
                 for (long i = 0; i < sizeBytes; i++)
                 {
-                    if (buf[i] != (byte)((i * 31) + pass)) errors++;
+                    if (buf[i >> 30][i & ChunkMask] != (byte)((i * 31) + pass)) errors++;
                 }
                 progress?.Report((double)(++step) / totalSteps);
             }
@@ -100,6 +106,8 @@ public sealed class MemoryIntegrityTest
         catch { /* fallthrough */ }
         return 1L << 30;
     }
+
+    private const long ChunkMask = (1L << 30) - 1;
 
     private static readonly byte[] Patterns =
     {
